@@ -77,7 +77,7 @@ namespace FrontlineUpdater.Tests
         public void DbgWaitsForEnter()
         {
             using var updater = Start("-dbg");
-            while (updater.StandardOutput.ReadLine() != "Wrong parameters supplied") { }
+            while (updater.StandardOutput.ReadLine() is string line && line != "Wrong parameters supplied") { }
             Assert.False(updater.WaitForExit(500));
             updater.StandardInput.WriteLine();
             Assert.True(updater.WaitForExit(5000));
