@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Threading;
 using Xunit;
 
 namespace FrontlineUpdater.Tests
@@ -67,10 +66,9 @@ namespace FrontlineUpdater.Tests
         public void RelaunchStartsTheNamedExe()
         {
             MakeUpdate(("run.sh", "#!/bin/sh\ntouch \"$(dirname \"$0\")/ran\"\n"));
+            // run.sh shares the updater's output, so Run returns only once the script has ended.
             Assert.Contains("Running EXE run.sh", Run(NoGame, Zip, Target, "run.sh"));
-            var marker = Path.Combine(Target, "ran");
-            for (var i = 0; i < 50 && !File.Exists(marker); i++) Thread.Sleep(100);
-            Assert.True(File.Exists(marker));
+            Assert.True(File.Exists(Path.Combine(Target, "ran")));
         }
 
         [Fact]
