@@ -76,7 +76,7 @@ namespace FrontlineUpdater
                         {
                             var AfterUpdateLaunchExeRelativePath = args[3];
 
-                            var fullPath = Path.Combine(targetPath, AfterUpdateLaunchExeRelativePath).ToString();
+                            var fullPath = Path.Combine(targetPath, AfterUpdateLaunchExeRelativePath);
 
                             Console.WriteLine($"Running EXE {AfterUpdateLaunchExeRelativePath}");
                             LaunchExe(fullPath);
